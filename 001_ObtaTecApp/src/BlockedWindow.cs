@@ -27,19 +27,19 @@ public sealed class BlockedWindow : Window
 
         var titulo = lm.Status switch
         {
-            LicenseStatus.NaoConfigurada => "Licença não configurada",
-            LicenseStatus.ClockTampered => "Confira o relógio do computador",
+            LicenseStatus.NotConfigured => "Licença não configurada",
+            LicenseStatus.ClockError => "Confira o relógio do computador",
             _ => "A impressão está bloqueada",
         };
         panel.Children.Add(Lic.Titulo(titulo));
         panel.Children.Add(Lic.Texto(lm.Message));
-        if (lm.Status == LicenseStatus.AguardandoPagamento)
+        if (lm.Status == LicenseStatus.PaymentDue)
             panel.Children.Add(Lic.Texto("Seus arquivos, fichas e perfis continuam aqui; só a impressão fica parada até regularizar.", 12.5));
 
         var erro = Lic.Erro();
         panel.Children.Add(erro);
 
-        if (lm.Status != LicenseStatus.NaoConfigurada)
+        if (lm.Status != LicenseStatus.NotConfigured)
         {
             var btnManual = Lic.Botao("Ativar sem internet", onClick: (_, _) =>
             {
@@ -48,7 +48,7 @@ public sealed class BlockedWindow : Window
             });
             btnManual.Margin = new Thickness(0);
 
-            var btnVerificar = Lic.Botao(lm.Status == LicenseStatus.ClockTampered
+            var btnVerificar = Lic.Botao(lm.Status == LicenseStatus.ClockError
                 ? "Verificar agora" : "Já paguei, verificar");
             btnVerificar.Click += async (_, _) =>
             {
@@ -70,7 +70,7 @@ public sealed class BlockedWindow : Window
             var dock = new DockPanel { Margin = new Thickness(0, 16, 0, 0) };
             DockPanel.SetDock(btnManual, System.Windows.Controls.Dock.Left);
             dock.Children.Add(btnManual);
-            var rodape = lm.Status == LicenseStatus.ClockTampered
+            var rodape = lm.Status == LicenseStatus.ClockError
                 ? Lic.Rodape(btnVerificar)
                 : Lic.Rodape(btnVerificar, btnPagar);
             rodape.Margin = new Thickness(0);

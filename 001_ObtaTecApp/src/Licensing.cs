@@ -89,13 +89,13 @@ internal static class Lic
     /// <summary>Botão com o estilo da casa. <paramref name="estilo"/> é a chave de
     /// um estilo presente em AppStyles.xaml ("PrimaryButton", "LinkBtn").</summary>
     public static Button Botao(string texto, string estilo = null,
-        RoutedEventHandler clique = null) =>
+        RoutedEventHandler onClick = null) =>
         new Button { Content = texto, Padding = new Thickness(16, 8, 16, 8),
                      Margin = new Thickness(8, 0, 0, 0), MinHeight = 34,
                      Cursor = System.Windows.Input.Cursors.Hand }.Then(b =>
         {
             if (estilo != null && Application.Current.TryFindResource(estilo) is Style s) b.Style = s;
-            if (clique != null) b.Click += clique;
+            if (onClick != null) b.Click += onClick;
         });
 
     /// <summary>Texto que funciona como link.</summary>
@@ -177,8 +177,8 @@ internal static class Lic
     {
         LicenseStatus.Active  => (FundoVerde,   Verde),
         LicenseStatus.Trial   => (FundoAzul,    Paint.Blue),
-        LicenseStatus.Overdue => (FundoAmbar,   Ambar),
-        LicenseStatus.Blocked => (FundoVermelho, Vermelho),
+        LicenseStatus.PaymentDue => (FundoAmbar,   Ambar),
+        LicenseStatus.Suspended => (FundoVermelho, Vermelho),
         LicenseStatus.ClockError => (FundoVermelho, Vermelho),
         _                     => (FundoVermelho, Vermelho),
     };
@@ -188,8 +188,8 @@ internal static class Lic
     {
         LicenseStatus.Trial      => "EM TESTE",
         LicenseStatus.Active     => "ATIVA",
-        LicenseStatus.Overdue    => "ATRASADA",
-        LicenseStatus.Blocked    => "BLOQUEADA",
+        LicenseStatus.PaymentDue    => "ATRASADA",
+        LicenseStatus.Suspended    => "BLOQUEADA",
         LicenseStatus.ClockError => "CONFIRA O RELÓGIO",
         LicenseStatus.NotConfigured => "SEM CHAVE",
         _                        => "NÃO ATIVADA",

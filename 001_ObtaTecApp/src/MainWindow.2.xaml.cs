@@ -15,6 +15,7 @@ using ObtaTec.Core.Printing;
 using ObtaTec.Core.Licensing;
 using ObtaTec.Core.Users;
 using DrawingColor = System.Drawing.Color;
+using LicenseManager = ObtaTec.Core.Licensing.LicenseManager;
 
 namespace ObtaTec.App;
 
@@ -156,7 +157,7 @@ public partial class MainWindow
 
 		// Color: show the colors the person is allowed to use for this file.
 		var cores = new List<ComboItem<ColorMode>>();
-		if (r.Colors.Gray) cores.Add(ComboItem.Of("Tons de cinza", ColorMode.Gray));
+		if (r.Colors.Gray) cores.Add(ComboItem.Of("Tons de cinza", ColorMode.Grayscale));
 		if (r.Colors.Color) cores.Add(ComboItem.Of("Colorido", ColorMode.Color));
 		Cmb_DocColor.ItemsSource = cores;
 
@@ -167,9 +168,9 @@ public partial class MainWindow
 		Cmb_DocDuplex.ItemsSource = duplexOpcoes;
 
 		Cmb_DocBooklet.ItemsSource = new[] { ComboItem.Of("", false), ComboItem.Of("", true) };
-		Cmb_DocNUp.ItemsSource = new[] { ComboItem.Of("1 página", NUpLayout.Single), ComboItem.Of("2 páginas", NUpLayout.Two),
+		Cmb_DocNUp.ItemsSource = new[] { ComboItem.Of("1 página", NUpLayout.One), ComboItem.Of("2 páginas", NUpLayout.Two),
 			ComboItem.Of("4 páginas", NUpLayout.Four), ComboItem.Of("6 páginas", NUpLayout.Six), ComboItem.Of("9 páginas", NUpLayout.Nine) };
-		Cmb_DocScale.ItemsSource = new[] { ComboItem.Of("Ajustar a folha", ScaleMode.ShrinkToFit), ComboItem.Of("Reduzir se não couber", ScaleMode.FillToSheet),
+		Cmb_DocScale.ItemsSource = new[] { ComboItem.Of("Ajustar a folha", ScaleMode.FitToPage), ComboItem.Of("Reduzir se não couber", ScaleMode.ShrinkToFit),
 			ComboItem.Of("Tamanho real", ScaleMode.ActualSize), ComboItem.Of("Personalizada (%)", ScaleMode.Custom) };
 		Cmb_DocDpi.ItemsSource = new[] { ComboItem.Of("", 150), ComboItem.Of("", 200), ComboItem.Of("", 300), ComboItem.Of("", 600) };
 	}

@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Drawing.Printing;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using WpfClipboard = System.Windows.Clipboard;

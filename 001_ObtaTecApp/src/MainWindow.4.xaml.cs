@@ -85,8 +85,8 @@ public partial class MainWindow : Window
                 Qualquer(i => i.Settings.Duplex = lado);
                 break;
             case "cor":
-                var cor = escolha == "Preto e branco" ? ColorMode.Monochrome : ColorMode.Color;
-                Qualquer(i => i.Settings.Color = cor);
+                var cor = escolha == "Preto e branco" ? ColorMode.Grayscale : ColorMode.Color;
+                Qualquer(i => i.Settings.ColorMode = cor);
                 break;
         }
 
@@ -619,7 +619,7 @@ public partial class MainWindow : Window
 
         foreach (var item in marcados.Where(i => !EmImpressao(i)))
         {
-            if (item.Status is ItemStatus.Ready or ItemStatus.NeedsAttention)
+            if (item.Status is ItemStatus.Ready or ItemStatus.Warning)
             {
                 _fora[item] = 0;
             }

@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
         foreach (var item in mine)
         {
-            if (item.Status is ItemStatus.Waiting or ItemStatus.Sent)
+            if (item.Status is ItemStatus.Pending or ItemStatus.Analyzing)
                 _fora[item] = 0;
             _preview.Invalidate(item.FilePath);          // o esboço sai junto
             _items.Remove(item);
@@ -414,9 +414,9 @@ public partial class MainWindow : Window
 
         FeedResult consulta;
         try { consulta = await UpdateChecker.ConsultarAsync(UpdateFeed, AppVersion); }
-        catch (Exception ex) { consulta = new FeedResult(FeedStatus.SemInternet, null, null, ex.Message); }
+        catch (Exception ex) { consulta = new FeedResult(FeedStatus.NaoConsegui, null, null, ex.Message); }
 
-        if (consulta.Status != FeedStatus.TemAtualizacao || consulta.Info is null)
+        if (consulta.Status != FeedStatus.TemNova || consulta.Info is null)
         {
             if (avisarSempre) AvisarDesfecho(consulta);
             return;
@@ -436,13 +436,13 @@ public partial class MainWindow : Window
         var icone = MessageBoxImage.Information;
         switch (consulta.Status)
         {
-            case FeedStatus.EstaAtualizado:
+            case FeedStatus.Atualizado:
                 texto = "Você já está na versão mais nova (" + AppVersion.ToString(3) + ").";
                 if (consulta.Publicada is not null)
                     texto += "\n\nO servidor está publicando a versão " + consulta.Publicada.ToString(3) + ".";
                 break;
 
-            case FeedStatus.SemInternet:
+            case FeedStatus.NaoConsegui:
                 icone = MessageBoxImage.Warning;
                 texto = "Não consegui consultar o endereço de atualização:\n\n" + UpdateFeed
                       + (string.IsNullOrWhiteSpace(consulta.Detalhe) ? "" : "\n\n(" + consulta.Detalhe + ")")
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
                       + "O programa continua funcionando normalmente.";
                 break;
 
-            case FeedStatus.Ilegivel:
+            case FeedStatus.ArquivoInvalido:
                 icone = MessageBoxImage.Warning;
                 texto = "Encontrei o arquivo de atualização, mas não consegui entender o que ele diz:\n\n"
                       + UpdateFeed + (string.IsNullOrWhiteSpace(consulta.Detalhe) ? "" : "\n\n(" + consulta.Detalhe + ")");
@@ -477,7 +477,7 @@ public partial class MainWindow : Window
         if (win.ShowDialog() != true) return;
         SettingsStore.Save(_settings);
         Lbl_Progress.Text = _settings.PrintOrderReceipt
-            ? (_settings.OrderReceiptMode == OrderReceiptMode.PerFile
+            ? (_settings.OrderReceiptMode == OrderReceiptMode.PorArquivo
                 ? "A folha do pedido vai sair a cada arquivo que terminar."
                 : "A folha do pedido vai sair a cada pedido que terminar.")
             : "A folha do pedido está desligada.";

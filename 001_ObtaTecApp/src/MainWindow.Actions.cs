@@ -228,7 +228,7 @@ public partial class MainWindow
 		foreach (var trecho in item.Settings.Segments ?? new List<PrintSegment>())
 			if (!r.AllowsColor(trecho.ColorMode) || !r.AllowsDuplex(trecho.Duplex) || !r.AllowsTray(trecho.PaperSource)) return false;
 
-		var lado = item.Settings.Imposition == ImpositionMode.Booklet ? item.Settings.BookletDuplex : item.Settings.Duplex;
+		var lado = item.Settings.Imposition == ImpositionMode.SaddleStitchBooklet ? item.Settings.BookletDuplex : item.Settings.Duplex;
 		return r.AllowsDuplex(lado) && r.AllowsColor(item.Settings.ColorMode) && r.AllowsTray(item.Settings.PaperSource);
 	}
 

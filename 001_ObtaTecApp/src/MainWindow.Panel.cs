@@ -68,13 +68,13 @@ public partial class MainWindow
                     : $"{ok.Count} de {doc.PageCount} páginas";
             }
 
-            Lbl_RangeFiles.Inlines.Add(new Run($"{doc.FileName}: ") { Foreground = Palette.Muted });
-            Lbl_RangeFiles.Inlines.Add(new Run(efeito) { Foreground = vazio ? Palette.ErrFg : Palette.Text, FontWeight = FontWeights.SemiBold });
+            Lbl_RangeFiles.Inlines.Add(new Run($"{doc.FileName}: ") { Foreground = Paint.Muted });
+            Lbl_RangeFiles.Inlines.Add(new Run(efeito) { Foreground = vazio ? Paint.ErrFg : Paint.Text, FontWeight = FontWeights.SemiBold });
         }
         if (alvos.Count > 6)
         {
             Lbl_RangeFiles.Inlines.Add(new LineBreak());
-            Lbl_RangeFiles.Inlines.Add(new Run($"e mais {alvos.Count - 6} arquivo(s)") { Foreground = Palette.Muted });
+            Lbl_RangeFiles.Inlines.Add(new Run($"e mais {alvos.Count - 6} arquivo(s)") { Foreground = Paint.Muted });
         }
         Lbl_RangeFiles.Visibility = Visibility.Visible;
     }
@@ -162,7 +162,7 @@ public partial class MainWindow
         else if (sender == Cmb_DocBooklet)
         {
             bool on = ValueOr(Cmb_DocBooklet, false);
-            var mode = on ? ImpositionMode.Booklet : ImpositionMode.None;
+            var mode = on ? ImpositionMode.SaddleStitchBooklet : ImpositionMode.None;
             ApplyToSelected(item => item.Settings.Imposition = mode);
             Cmb_DocNUp.IsEnabled = !on;
         }

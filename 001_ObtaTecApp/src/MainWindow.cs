@@ -36,11 +36,12 @@ public partial class MainWindow : Window
         _montandoDivisao = true;
         try
         {
-            var anchor = Ancora();
+            var anchor = AncoraDaDivisao();
+            if (anchor is null) { DivisaoPainel.Visibility = Visibility.Collapsed; return; }
             var segmentos = SegmentosDaAncora();
             var dividido = anchor.Settings.Dividido;
 
-            DivisaoPainel.Visibility = anchor == _fila.AllForPrint().FirstOrDefault() ? Visibility.Visible : Visibility.Collapsed;
+            DivisaoPainel.Visibility = !EmImpressao(anchor) ? Visibility.Visible : Visibility.Collapsed;
             DivisaoCheck.IsChecked = dividido;
             DivisaoCheck.IsEnabled = anchor.Settings.Segments is null || dividido;
 
@@ -96,8 +97,8 @@ public partial class MainWindow : Window
                 };
                 Campo(seg.Auto switch
                 {
-                    SegmentAuto.Resto => "Páginas (resto)",
-                    SegmentAuto.Rho => "Páginas (rho)",
+                    SegmentAuto.SemCor => "Páginas (resto)",
+                    SegmentAuto.ComCor => "Páginas (rho)",
                     _ => "Páginas"
                 }, paginas, 0, 0);
 
@@ -118,7 +119,7 @@ public partial class MainWindow : Window
                     lista[indice].PrinterName = nova;
                     lista[indice].PaperSource = "";
                     lista[indice].LimparDriver();
-                    if (lista[indice].ColorMode == ColorMode.Mono) _settings.SplitMonoPrinter = nova;
+                    if (lista[indice].ColorMode == ColorMode.Grayscale) _settings.SplitMonoPrinter = nova;
                     else _settings.SplitColorPrinter = nova;
 
                     AplicarSegmentos(lista, true);
@@ -129,8 +130,8 @@ public partial class MainWindow : Window
                 var corDoTrecho = seg.EffectiveColorMode(anchor.Settings.ColorMode);
                 var corCombo = new ComboBox
                 {
-                    ItemsSource = ComboItem<ColorMode>.List(new[] { ColorMode.Mono, ColorMode.Color }),
-                    SelectedItem = ComboItem<ColorMode>.List(new[] { ColorMode.Mono, ColorMode.Color }).First(o => o.Value == corDoTrecho)
+                    ItemsSource = ComboItem<ColorMode>.List(new[] { ColorMode.Grayscale, ColorMode.Color }),
+                    SelectedItem = ComboItem<ColorMode>.List(new[] { ColorMode.Grayscale, ColorMode.Color }).First(o => o.Value == corDoTrecho)
                 };
                 corCombo.SelectionChanged += (_, _) =>
                 {
@@ -233,8 +234,7 @@ public partial class MainWindow : Window
                     double within = p.SheetTotal > 0 ? (double)p.SheetDone / p.SheetTotal : 0;
                     Bar_Progress.Value = Math.Min(100, (p.DocumentIndex - 1) * slot + within * slot);
                 });
-                var engine = new PrintEngine(_renderer, BuildCoverBuilder());
-                engine.Recibo = _settings.PrintOrderReceipt ? _settings.OrderReceiptMode : null;
+                var engine = new PrintEngine(_renderer, BuildCoverBuilder()) { Recibo = _settings.PrintOrderReceipt ? _settings.OrderReceiptMode : null };
 
                 try
                 {
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         {
             _cts = null;
             var naFila = _fila!.Esvaziar();
-            foreach (var pendente in naFila.Where(x => x.Status == ItemStatus.Imposed))
+            foreach (var pendente in naFila.Where(x => x.Status == ItemStatus.Ready))
                 _preparer!.Reestimate(pendente);
             _fila!.Limpar();
             DesfazerAvulsos();

@@ -66,7 +66,7 @@ public sealed class SubscribeWindow : Window
                 return;
             }
             bool pago = Lic.TemCobranca(lm.State?.Subscription)
-                      && lm.Status is LicenseStatus.Trial or LicenseStatus.Valid;
+                      && lm.Status is LicenseStatus.Trial or LicenseStatus.Active;
             if (pago)
             {
                 MessageBox.Show(this, "Pagamento confirmado. Obrigado!", "ObtaTec", MessageBoxButton.OK, MessageBoxImage.Information);
