@@ -6,7 +6,8 @@
  *
  * gdi32: a printer exists when the folder $OBTATEC_SPOOL/<printer> exists (default /tmp/obtatec-spool).
  *   The HDC is the libgdiplus graphics of a white A4 page at 100 dpi (landscape when the DEVMODE says
- *   dmOrientation = 2); EndPage saves the page as "<document> - <n>.png" in the printer's folder.
+ *   dmOrientation = 2); EndPage saves the page as "<document> - <n>.png" in the printer's folder
+ *   ("... (2).png" when that name is taken); AbortDoc deletes the pages of its document.
  * crypt32/kernel32: CryptProtectData puts a tag made from the user id and the entropy in front of the
  *   scrambled data; CryptUnprotectData refuses another tag; LocalFree frees.
  */
@@ -133,7 +134,6 @@ static void forget_written(Printer *p, int delete_files)
     p->pages = 0;
 }
 
-void *CreateDCW(const WCHAR *driver, const WCHAR *device, const WCHAR *output, const void *devmode);
 void *CreateDC(const WCHAR *driver, const WCHAR *device, const WCHAR *output, const void *devmode)
 {
     static uintptr_t token;
@@ -157,10 +157,6 @@ void *CreateDC(const WCHAR *driver, const WCHAR *device, const WCHAR *output, co
     p->next = printers;
     printers = p;
     return p->graphics;
-}
-void *CreateDCW(const WCHAR *driver, const WCHAR *device, const WCHAR *output, const void *devmode)
-{
-    return CreateDC(driver, device, output, devmode);
 }
 
 int DeleteDC(void *hdc)
@@ -190,7 +186,6 @@ int GetDeviceCaps(void *hdc, int index)
 }
 
 /* The next page takes the orientation of the DEVMODE; the HDC changes. */
-void *ResetDCW(void *hdc, const void *devmode);
 void *ResetDC(void *hdc, const void *devmode)
 {
     Printer *p = find(hdc);
@@ -199,11 +194,9 @@ void *ResetDC(void *hdc, const void *devmode)
     p->landscape = wants_landscape(devmode, p->landscape);
     return new_page(p) ? p->graphics : NULL;
 }
-void *ResetDCW(void *hdc, const void *devmode) { return ResetDC(hdc, devmode); }
 
 typedef struct { int cbSize; const WCHAR *docName, *output, *datatype; int fwType; } DocInfo;
 
-int StartDocW(void *hdc, const DocInfo *di);
 int StartDoc(void *hdc, const DocInfo *di)
 {
     Printer *p = find(hdc);
@@ -213,7 +206,6 @@ int StartDoc(void *hdc, const DocInfo *di)
     forget_written(p, 0);
     return 1;
 }
-int StartDocW(void *hdc, const DocInfo *di) { return StartDoc(hdc, di); }
 
 int StartPage(void *hdc) { return find(hdc) ? 1 : 0; }
 

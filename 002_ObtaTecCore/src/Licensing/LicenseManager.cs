@@ -45,8 +45,12 @@ public sealed class LicenseManager
     /// <summary>Confere com o servidor. Sem <paramref name="force"/>, pula se conferiu há pouco. Devolve se o servidor respondeu.</summary>
     public async Task<bool> CheckAsync(bool force = false)
     {
-        if (!force && State?.LastOnlineUtc is { } ultima && DateTime.UtcNow - ultima < TimeSpan.FromHours(12))
+        if (!force && State?.LastOnlineUtc is { } ultima
+            && DateTime.UtcNow - ultima is var passou && passou >= TimeSpan.Zero && passou < TimeSpan.FromHours(12))
+        {
+            Avaliar();
             return false;
+        }
 
         LicenseEnvelope resposta;
         try
