@@ -1,6 +1,7 @@
 using System.Drawing.Printing;
 using ObtaTec.Core.Costing;
 using ObtaTec.Core.Models;
+using ObtaTec.Core.Pdf;
 using ObtaTec.Core.Printing;
 using Xunit;
 
@@ -276,5 +277,52 @@ public class PlanningTests
         var c = CostEstimator.EstimateBatch(items, new CostTable());
         Assert.Equal((5, 5, 3, 2), (c.Sides, c.PhysicalSheets, c.ColorSides, c.MonoSides));
         Assert.Equal(5 * 0.045m + 2 * 0.06m + 3 * 0.42m, c.Total);
+    }
+    [Theory]
+    [InlineData("2 por folha, frente e verso, separador")]
+    [InlineData("livreto")]
+    [InlineData("divisão por impressora")]
+    [InlineData("trechos por cor")]
+    public void Estimate_EqualsWhatTheEngineSendsToTheSpooler(string caso)
+    {
+        // The spooler stand-in (stubs/win32): a printer is a folder, each side sent a PNG in it.
+        var spool = Environment.GetEnvironmentVariable("OBTATEC_SPOOL") ?? "/tmp/obtatec-spool";
+        string a = "Estimativa-A-" + Guid.NewGuid().ToString("N")[..8], b = "Estimativa-B-" + Guid.NewGuid().ToString("N")[..8];
+        Directory.CreateDirectory(Path.Combine(spool, a));
+        Directory.CreateDirectory(Path.Combine(spool, b));
+        try
+        {
+            var p = new PrintProfile { PrinterName = a, ColorMode = ColorMode.Color, RenderDpi = 100 };
+            switch (caso)
+            {
+                case "livreto": p.Imposition = ImpositionMode.SaddleStitchBooklet; break;
+                case "divisão por impressora":
+                    p.InsertSeparatorSheet = true;
+                    p.CopyTargets = new() { new CopyTarget { PrinterName = a, Copies = 1 }, new CopyTarget { PrinterName = b, Copies = 1 } };
+                    break;
+                case "trechos por cor":
+                    p.Segments = new()
+                    {
+                        new PrintSegment { Name = "cor", Auto = SegmentAuto.ComCor, PrinterName = b, ColorMode = ColorMode.Color },
+                        new PrintSegment { Name = "pb", Auto = SegmentAuto.SemCor, Duplex = Duplex.Vertical },
+                    };
+                    break;
+                default: (p.NUp, p.Duplex, p.InsertSeparatorSheet) = (NUpLayout.Two, Duplex.Vertical, true); break;
+            }
+            var item = new DocumentItem(Path.Combine(AppContext.BaseDirectory, "Data", "tres-paginas.pdf"), p);
+            new DocumentPreparer(new PdfiumRenderer()).Prepare(item);
+            var estimate = CostEstimator.Estimate(item, new CostTable());
+
+            var r = Assert.Single(new PrintEngine(new PdfiumRenderer()).Run(new[] { item }));
+
+            Assert.True(r.Success, r.Error);
+            int sent = Directory.GetFiles(Path.Combine(spool, a)).Length + Directory.GetFiles(Path.Combine(spool, b)).Length;
+            Assert.Equal((r.SheetsPrinted, sent), (item.SheetsEstimated, estimate.Sides));
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(spool, a), true);
+            Directory.Delete(Path.Combine(spool, b), true);
+        }
     }
 }
