@@ -9,6 +9,12 @@ public partial class App : Application
     private static readonly string ErrosLog = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObtaTec", "erros.log");
 
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
+
     /// <summary>Anota o erro no log, sem aviso na tela: tarefa "solta" não pode derrubar o programa.</summary>
     public static void LogQuiet(Exception ex)
     {

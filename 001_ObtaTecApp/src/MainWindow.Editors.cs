@@ -20,7 +20,7 @@ public partial class MainWindow
 
     private void Keywords_Click(object sender, RoutedEventArgs e)
     {
-        if (!Liberado(u => u.Keywords, "Opções > Palavras-chave")) return;
+        if (!Liberado(u => u.Keywords, "Opções > Palavras-chave e perfis")) return;
         var win = new RulesWindow<KeywordRule>("Palavras-chave",
             "Quando a palavra aparece na ficha, no nome da pasta ou do arquivo, o trabalho vai para a primeira " +
             "impressora pronta da lista. A primeira regra que casa decide.",
