@@ -20,21 +20,25 @@ public sealed class RulesWindow<T> : Window where T : class, new()
         painel.Children.Add(Lic.Texto(explicacao, 12.5));
 
         var copia = new ObservableCollection<T>(JsonSerializer.Deserialize<List<T>>(JsonSerializer.Serialize(regras)) ?? new());
-        var nomes = colunas.ToDictionary(c => c.propriedade, c => c.cabecalho);
         var tabela = new DataGrid
         {
-            ItemsSource = copia, AutoGenerateColumns = true, CanUserAddRows = true, CanUserDeleteRows = true,
+            ItemsSource = copia, AutoGenerateColumns = false, CanUserAddRows = true, CanUserDeleteRows = true,
             HeadersVisibility = DataGridHeadersVisibility.Column, Height = 320, FontSize = 13,
         };
-        tabela.AutoGeneratingColumn += (_, e) =>
+        foreach (var (propriedade, cabecalho) in colunas)
         {
-            if (!nomes.TryGetValue(e.PropertyName, out var cabecalho)) { e.Cancel = true; return; }
-            if (e.PropertyType == typeof(List<string>))   // lista de nomes: uma célula de texto, separados por ";"
-                e.Column = new DataGridTextColumn { Binding = new Binding(e.PropertyName) { Converter = new Lista() } };
-            e.Column.Header = cabecalho;
-            e.Column.DisplayIndex = Array.FindIndex(colunas, c => c.propriedade == e.PropertyName);
-            e.Column.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
-        };
+            var tipo = typeof(T).GetProperty(propriedade)!.PropertyType;
+            DataGridColumn coluna = tipo == typeof(bool)
+                ? new DataGridCheckBoxColumn { Binding = new Binding(propriedade) }
+                : new DataGridTextColumn
+                {
+                    // Lista de nomes: uma célula de texto, separados por ";".
+                    Binding = new Binding(propriedade) { Converter = tipo == typeof(List<string>) ? new Lista() : null },
+                };
+            coluna.Header = cabecalho;
+            coluna.Width = tipo == typeof(bool) ? DataGridLength.Auto : new DataGridLength(1, DataGridLengthUnitType.Star);
+            tabela.Columns.Add(coluna);
+        }
         painel.Children.Add(tabela);
         painel.Children.Add(Lic.Texto("A última linha em branco acrescenta uma regra; Delete apaga a linha selecionada.", 11.5));
 
