@@ -12,7 +12,7 @@ public sealed class ImportPreviewWindow : Window
     /// <summary>A pessoa quer que as fichas configurem os arquivos.</summary>
     public bool AplicarFichas { get; private set; }
 
-    public ImportPreviewWindow(List<ImportRow> pedidos, string notaDeAcabamento)
+    public ImportPreviewWindow(List<ImportRow> pedidos, string notaDeAcabamento, bool lerFichas)
     {
         Lic.Janela(this, "Importar pedidos", 640);
         var painel = new StackPanel { Margin = new Thickness(24) };
@@ -41,7 +41,7 @@ public sealed class ImportPreviewWindow : Window
         var aplicar = new CheckBox
         {
             Content = "Aplicar as fichas (cópias, cor, lado, papel e bandeja)",
-            IsChecked = temFicha, IsEnabled = temFicha, FontSize = 13, Margin = new Thickness(0, 12, 0, 0),
+            IsChecked = temFicha && lerFichas, IsEnabled = temFicha, FontSize = 13, Margin = new Thickness(0, 12, 0, 0),
         };
         painel.Children.Add(aplicar);
 

@@ -224,7 +224,7 @@ public partial class MainWindow
         var naLista = _items.Select(i => i.FilePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var impressora = NewDocumentSettings().PrinterName;
         var linhas = pedidos.Select(o => BuildImportRow(o, impressora, rotas[o], o.Files.Count(f => naLista.Contains(f.Path)), rotasPartes)).ToList();
-        var previa = new ImportPreviewWindow(linhas, FinishingNote(pedidos)) { Owner = this };
+        var previa = new ImportPreviewWindow(linhas, FinishingNote(pedidos), _settings.ReadSheetsOnImport) { Owner = this };
         if (previa.ShowDialog() != true) return;
         await AddOrdersAsync(pedidos, previa.AplicarFichas, rotas, rotasPartes);
     }
