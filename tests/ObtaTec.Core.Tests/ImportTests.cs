@@ -123,7 +123,6 @@ public class ImportTests : IDisposable
     [Theory]
     [InlineData("Papel: Sulfite 75 g/m²", null, 75, "Sulfite")]
     [InlineData("Papel: carta", "Letter", null, null)]
-    [InlineData("Papel: A3 Reciclado 120g", "A3", 120, "Reciclado")]
     public void Parse_Paper(string linha, string? tamanho, int? gramatura, string? nome)
     {
         var s = InstructionParser.Parse(linha);

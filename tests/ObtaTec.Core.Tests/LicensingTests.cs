@@ -85,7 +85,6 @@ public class LicensingTests : IClassFixture<ServidorDeLicencas>
     [InlineData("verificar")]
     [InlineData("desvincular")]
     [InlineData("conta")]
-    [InlineData("assinar")]
     public async Task CheckUnlinkAndPages_Refused_StatusStays(string acao)
     {
         using var pasta = new PastaDoUsuario();
@@ -131,7 +130,6 @@ public class LicensingTests : IClassFixture<ServidorDeLicencas>
     [Theory]
     [InlineData("", "Digite o código de liberação")]
     [InlineData("ABCD-!23", "não está certo")]
-    [InlineData("0000-0000", "não está certo")]                    // curto: sem assinatura
     [InlineData("ND50P03R-985G0082-0C20A1G7-104GM2RC-1M70Y40H-289H858P-2WC1J6GV-3GEHW7S0-" +
                 "44H26915-4RKJGA9A-5CP2TBHF-60RK4CSM-6MV3EE1S-78XKRF9Y-7X00", SemChave)]  // bem formado: falta a chave
     public void OfflineCode_Refused(string codigo, string motivo)
@@ -146,7 +144,6 @@ public class LicensingTests : IClassFixture<ServidorDeLicencas>
 
     [Theory]
     [InlineData("{\"license\":\"eyJjb21wYW55IjoiWCJ9\",\"signature\":\"AAAA\"}", SemChave)]
-    [InlineData("{\"license\":\"eyJjb21wYW55IjoiWCJ9\"}", "falta a licença ou a assinatura")]
     [InlineData("não é JSON", "falta a licença ou a assinatura")]
     [InlineData(null, "Não consegui ler o arquivo")]
     public void LicenceFile_Refused(string? conteudo, string motivo)

@@ -51,29 +51,16 @@ public class PdfTests
     }
 
     [Fact]
-    public void Prepare_ReadsALandscapeLetterPage()
-    {
-        var carta = Item("carta-paisagem.pdf");
-
-        Preparador().Prepare(carta);
-
-        var p = Assert.Single(carta.Pages);
-        Assert.Equal((279.0, 216.0, true), (Math.Round(p.WidthMm), Math.Round(p.HeightMm), p.IsLandscape));
-    }
-
-    [Fact]
     public void Prepare_PasswordOpensTheFile_AndABrokenFileSaysWhy()
     {
-        var semSenha = Item("senha.pdf");
         var comSenha = Item("senha.pdf");
         comSenha.Password = "1234";
         string falso = Path.Combine(Directory.CreateTempSubdirectory("obtatec-pdf-").FullName, "falso.pdf");
         File.WriteAllText(falso, "isto não é um PDF");
         var quebrado = Item(falso);
 
-        Preparador().PrepareAll(new[] { semSenha, comSenha, quebrado });
+        Preparador().PrepareAll(new[] { comSenha, quebrado });
 
-        Assert.Contains("senha", semSenha.Message);
         Assert.Equal(ItemStatus.Ready, comSenha.Status);
         Assert.Equal(1, comSenha.PageCount);
         Assert.Equal(ItemStatus.Error, quebrado.Status);

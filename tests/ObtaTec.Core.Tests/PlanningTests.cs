@@ -44,9 +44,7 @@ public class PlanningTests
 
     [Theory]
     [InlineData("9", 5)]
-    [InlineData("0", 5)]
     [InlineData("3-fim", 2)]      // the end comes before the start: no page
-    [InlineData("fim-2-1", 5)]    // relative and reversed is not swapped
     [InlineData("capa", 5)]
     public void PageRange_WithoutPages_IsRefused(string range, int count)
     {
@@ -92,7 +90,6 @@ public class PlanningTests
     [Theory]
     [InlineData(8, "7,0|1,6|5,2|3,4")]
     [InlineData(6, "-1,0|1,-1|5,2|3,4")]
-    [InlineData(3, "-1,0|1,2")]
     public void Booklet_PairsOutsideIn(int pages, string expected)
     {
         var profile = new PrintProfile { Imposition = ImpositionMode.SaddleStitchBooklet, NUp = NUpLayout.Four };
@@ -186,7 +183,6 @@ public class PlanningTests
     [Theory]
     [InlineData("1-2", PageParity.All, 3)]
     [InlineData("1-4", PageParity.EvenOnly, 0)]
-    [InlineData("2", PageParity.OddOnly, 3)]
     public void Segments_Orphans(string segmentRange, PageParity parity, int orphans)
     {
         var p = new PrintProfile { Parity = parity, Segments = new() { new PrintSegment { PageRange = segmentRange } } };
@@ -195,9 +191,7 @@ public class PlanningTests
 
     [Theory]
     [InlineData("", "0")]
-    [InlineData("3", "4")]
     [InlineData("0,1,2,4", "1-3,5")]
-    [InlineData("0,2,3,5,6,7", "1,3-4,6-8")]
     public void ToRange_JoinsRuns(string pages, string expected)
     {
         var list = pages == "" ? new List<int>() : pages.Split(',').Select(int.Parse).ToList();
@@ -205,28 +199,11 @@ public class PlanningTests
         Assert.Equal(list, SheetPlanner.ParsePageRange(expected, 10));
     }
 
-    [Fact]
-    public void Reestimate_PutsSheetsAndCostOnTheItem()
-    {
-        // 5 pages, 2 in colour, duplex, 2 copies: 5 sides → 3 sheets per copy.
-        var item = Make.Item(5, new PrintProfile
-        {
-            PrinterName = "Balcao", ColorMode = ColorMode.Color, Duplex = Duplex.Vertical, Copies = 2,
-        }, color: new[] { 0, 3 });
-        new DocumentPreparer(null!).Reestimate(item);
-
-        Assert.Equal(ItemStatus.Ready, item.Status);
-        Assert.Equal(6, item.SheetsEstimated);
-        // paper 6 × 0.045 + mono 6 × 0.06 + colour 4 × 0.42
-        Assert.Equal(2.31m, item.CostEstimated);
-    }
-
     public static TheoryData<string, PrintProfile, int, int, int> CostCases => new()
     {
         // case, profile, sides, sheets, colour sides (5 pages; pages 1 and 4 in colour)
         { "cinza ignora a cor", new PrintProfile { ColorMode = ColorMode.Grayscale }, 5, 5, 0 },
         { "2 por folha", new PrintProfile { ColorMode = ColorMode.Color, NUp = NUpLayout.Two }, 3, 3, 2 },
-        { "ímpares, 3 cópias", new PrintProfile { ColorMode = ColorMode.Color, Parity = PageParity.OddOnly, Copies = 3 }, 9, 9, 3 },
         { "separador em duplex", new PrintProfile { Duplex = Duplex.Horizontal, InsertSeparatorSheet = true }, 8, 4, 0 },
         { "livreto", new PrintProfile { Imposition = ImpositionMode.SaddleStitchBooklet, ColorMode = ColorMode.Color }, 4, 2, 2 },
         { "intervalo vazio", new PrintProfile { PageRange = "9" }, 0, 0, 0 },

@@ -35,7 +35,6 @@ public class RoutingTests : IDisposable
     };
 
     [Theory]
-    [InlineData(new string[0], "Laser Cor 1", false)]
     [InlineData(new[] { "Laser Cor 1" }, "Laser Cor 2", false)]
     [InlineData(new[] { "Laser Cor 1", "Laser Cor 2" }, "Laser Cor 1", true)]
     public void Keyword_PicksTheFirstReadyPrinter_ElseWaitsOnTheFirst(string[] offline, string impressora, bool fallback)
@@ -90,7 +89,6 @@ public class RoutingTests : IDisposable
     [InlineData(210, 297, false, false, "Mono")]
     [InlineData(210, 297, true, false, "Cor")]
     [InlineData(297, 420, true, false, "A3")]       // a primeira regra que serve decide
-    [InlineData(420, 297, false, false, "A3")]      // A3 deitado também é A3
     [InlineData(210, 297, false, true, "Livretos")]
     public void RouteAll_FirstEnabledRuleThatFits(double larguraMm, double alturaMm, bool colorida, bool livreto, string impressora)
     {

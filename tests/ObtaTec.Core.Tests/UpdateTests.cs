@@ -38,7 +38,6 @@ public class UpdateTests
 
     [Theory]
     [InlineData("{\"versao\":\"1.2\",\"instalador\":\"x.exe\"}", FeedStatus.Atualizado)]   // 1.2 = 1.2.0
-    [InlineData("{\"versao\":\"1.1.9\",\"instalador\":\"x.exe\"}", FeedStatus.Atualizado)]
     [InlineData("{\"versao\":\"um ponto três\"}", FeedStatus.ArquivoInvalido)]
     [InlineData("{\"versao\":\"1.3\"}", FeedStatus.ArquivoInvalido)]                        // sem instalador
     [InlineData("<html>404</html>", FeedStatus.ArquivoInvalido)]

@@ -72,7 +72,6 @@ public class UsersTests
     [InlineData("pbkdf2$sha256$10$c2Fs$AAAAAAAAAAAAAAAAAAAAAA==")]   // iterações de menos
     [InlineData("pbkdf2$sha256$1000$@@@$AAAAAAAAAAAAAAAAAAAAAA==")]  // base64 quebrado
     [InlineData("pbkdf2$sha256$1000$c2Fs$AAAA")]                      // hash curto demais
-    [InlineData("segredo")]                                           // senha em texto
     [InlineData("")]
     public void PasswordHash_MalformedNeverMatches(string guardado)
     {

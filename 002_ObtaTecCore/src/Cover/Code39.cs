@@ -25,7 +25,7 @@ public static class Code39
     public static string Sanitize(string text)
     {
         var sb = new StringBuilder();
-        foreach (var c in (text ?? "").Trim().Normalize(NormalizationForm.FormD).ToUpperInvariant())
+        foreach (var c in text.Trim().Normalize(NormalizationForm.FormD).ToUpperInvariant())
         {
             if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
             sb.Append(c != '*' && Alfabeto.IndexOf(c) >= 0 ? c : '-');
@@ -41,7 +41,6 @@ public static class Code39
         // Cada caractere: 6 finos + 3 largos, e um espaço fino entre caracteres.
         double unidades = code.Length * (6 + 3 * Largo) + (code.Length - 1);
         double fino = Math.Min(narrow, area.Width / unidades);
-        if (fino <= 0 || area.Height <= 0) return;
 
         using var preto = new SolidBrush(Color.Black);
         double x = area.X;

@@ -68,34 +68,31 @@ public static class InstructionParser
             var valor = doisPontos > 0 ? linha[(doisPontos + 1)..].Trim() : linha;
             var n = Norm(valor);
 
-            if (chave.Contains("pedido") || chave is "numero" or "nº" or "n°" or "os")
+            if (chave.Contains("pedido"))
                 Guardar("Pedido", valor.Length > 0 ? valor : null);
             else if (chave.Contains("cliente"))
                 Guardar("Cliente", valor.Length > 0 ? valor : null);
-            else if (chave is "copias" or "copia" or "quantidade" or "qtd" or "qtde")
+            else if (chave is "copias")
                 Guardar("Cópias", Regex.Match(valor, @"\d+") is { Success: true } m ? int.Parse(m.Value) : null);
-            else if (chave is "cor" or "cores")
+            else if (chave is "cor")
             {
                 bool preto = Preto.IsMatch(n), cor = Colorido.IsMatch(n);
                 if (preto && cor) Conflito("Cor");
                 else if (preto || cor) Guardar("Cor", cor ? ColorMode.Color : ColorMode.Grayscale);
             }
-            else if (chave is "lado" or "lados" or "frente e verso" or "frente/verso" or "f/v")
+            else if (chave is "lado" or "frente e verso")
                 Guardar("Lado da impressão", LerLado(chave, n));
             else if (chave is "livreto")
                 Guardar("Livreto", n.StartsWith("sim") ? true : n.StartsWith("nao") ? false : null);
-            else if (chave is "papel" or "formato" or "tamanho" or "gramatura")
+            else if (chave is "papel")
             {
                 var t = Tamanho.Match(valor);
                 var g = Gramatura.Match(valor);
                 if (t.Success)
                     Guardar("Tamanho", Norm(t.Value) switch { "carta" or "letter" => "Letter", "legal" => "Legal", var x => x.ToUpperInvariant() });
                 if (g.Success) Guardar("Gramatura", int.Parse(g.Groups[1].Value));
-                if (chave == "papel")
-                {
-                    var nome = Gramatura.Replace(Tamanho.Replace(valor, ""), "").Trim(' ', '-', ',', ';', '/');
-                    Guardar("Papel", nome.Length > 0 ? nome : null);
-                }
+                var nome = Gramatura.Replace(Tamanho.Replace(valor, ""), "").Trim(' ', '-', ',', ';', '/');
+                Guardar("Papel", nome.Length > 0 ? nome : null);
             }
             else if (chave.StartsWith("acabamento") || chave.StartsWith("obs"))
             {
@@ -126,7 +123,7 @@ public static class InstructionParser
     private static Duplex? LerLado(string chave, string n)
     {
         bool menor = n.Contains("menor") || n.Contains("curta");
-        if (chave != "lado" && chave != "lados")
+        if (chave != "lado")
             return n.StartsWith("sim") ? (menor ? Duplex.Horizontal : Duplex.Vertical)
                  : n.StartsWith("nao") ? Duplex.Simplex : null;
         if (n.Contains("verso") || n.Contains("duplex") || n.Contains("f/v") || n.Contains("2 lados"))

@@ -121,7 +121,7 @@ public sealed class LicenseManager
     /// </summary>
     public bool ApplyOfflineCode(string code, out string error)
     {
-        code = (code ?? "").Trim().ToUpperInvariant();
+        code = code.Trim().ToUpperInvariant();
         if (code.Length == 0)
         {
             error = "Digite o código de liberação que o site mostrou.";

@@ -12,10 +12,8 @@ internal static class PdfiumNative
 
     public static readonly object Gate = new();
 
-    public const uint FPDF_ERR_FILE = 2;
     public const uint FPDF_ERR_FORMAT = 3;
     public const uint FPDF_ERR_PASSWORD = 4;
-    public const uint FPDF_ERR_SECURITY = 5;
 
     public const int FPDF_ANNOT = 0x01;
     public const int FPDF_GRAYSCALE = 0x08;

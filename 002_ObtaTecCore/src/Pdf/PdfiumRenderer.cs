@@ -52,8 +52,6 @@ public sealed class PdfiumRenderer : IPdfRenderer
             ? $"\"{name}\" está protegido por senha. Informe a senha para abrir."
             : $"A senha informada para \"{name}\" não confere."),
         FPDF_ERR_FORMAT => new InvalidDataException($"\"{name}\" não é um PDF válido ou está corrompido."),
-        FPDF_ERR_SECURITY => new InvalidDataException($"\"{name}\" usa uma proteção que não é suportada."),
-        FPDF_ERR_FILE => new IOException($"Não foi possível ler \"{name}\"."),
         _ => new InvalidDataException($"Não foi possível abrir \"{name}\" (erro {code} do PDFium)."),
     };
 
@@ -80,7 +78,6 @@ public sealed class PdfiumRenderer : IPdfRenderer
             {
                 lock (Gate)
                 {
-                    ObjectDisposedException.ThrowIf(_handle == IntPtr.Zero, this);
                     IntPtr page = FPDF_LoadPage(_handle, pageIndex);
                     if (page == IntPtr.Zero)
                         throw new InvalidDataException($"Não foi possível ler a página {pageIndex + 1}.");

@@ -18,7 +18,7 @@ public sealed class SheetPreviewService
     private readonly Dictionary<string, IPdfDocument> _abertos = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _sync = new();
 
-    public SheetPreviewService(IPdfRenderer renderer, CoverPageBuilder? coverBuilder = null)
+    public SheetPreviewService(IPdfRenderer renderer, CoverPageBuilder? coverBuilder)
     {
         _renderer = renderer;
         _composer = new SheetComposer(coverBuilder);
