@@ -37,11 +37,14 @@ public sealed class ConfirmPrintDialog : Window
         }
         painel.Children.Add(grade);
 
+        // Detalhes e avisos rolam: num lote grande a caixa de "conferi" e o botão ficariam fora da tela.
+        var lista = new StackPanel();
+        painel.Children.Add(new ScrollViewer { Content = lista, MaxHeight = 380, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         foreach (var detalhe in req.Details)
-            painel.Children.Add(Lic.Texto("•  " + detalhe, 12.5));
+            lista.Children.Add(Lic.Texto("•  " + detalhe, 12.5));
 
         foreach (var aviso in req.Warnings)
-            painel.Children.Add(new TextBlock
+            lista.Children.Add(new TextBlock
             {
                 Text = aviso, Foreground = Lic.Ambar, Background = Lic.FundoAmbar,
                 Padding = new Thickness(10, 7, 10, 7), Margin = new Thickness(0, 6, 0, 0),

@@ -273,9 +273,10 @@ public partial class MainWindow
 		Travar(Mn_Atualizar, r.Update);
 		Travar(Mn_Assinatura, r.Subscription);
 		Box_Cost.Visibility = r.SeeCost ? Visibility.Visible : Visibility.Collapsed;
+		Col_Custo.Visibility = r.SeeCost && Pref(Col_Custo).Visible ? Visibility.Visible : Visibility.Collapsed;   // a coluna Custo mostra o valor do painel
 
 		// Refreshes the lists: they no longer offer the blocked printers and trays.
-		FillDocCombos();
+		_loadingPanel = true; try { FillDocCombos(); } finally { _loadingPanel = false; }   // combos trocados não reescrevem os selecionados
 		LoadPanel(SelectedItems());
 	}
 

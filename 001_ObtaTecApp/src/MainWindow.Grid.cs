@@ -121,7 +121,8 @@ public partial class MainWindow
             var opcao = new MenuItem { Header = Chave(coluna), IsCheckable = true, IsChecked = coluna.Visibility == Visibility.Visible };
             opcao.Click += (_, _) =>
             {
-                coluna.Visibility = opcao.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+                var pode = !ReferenceEquals(coluna, Col_Custo) || _usuarios.Rights.SeeCost;   // custo só para quem pode ver
+                coluna.Visibility = opcao.IsChecked && pode ? Visibility.Visible : Visibility.Collapsed;
                 UpdateGroupTotals();   // o que a coluna mostra sai (ou entra) no rótulo de diferenças
             };
             menu.Items.Add(opcao);
@@ -136,7 +137,8 @@ public partial class MainWindow
         foreach (var coluna in Grid_Documents.Columns)
         {
             var pref = Pref(coluna);
-            pref.Visible = coluna.Visibility == Visibility.Visible;
+            if (!ReferenceEquals(coluna, Col_Custo) || _usuarios.Rights.SeeCost)
+                pref.Visible = coluna.Visibility == Visibility.Visible;
             pref.Order = coluna.DisplayIndex;
         }
     }
@@ -201,6 +203,7 @@ public partial class MainWindow
     private void UpdateTotals()
     {
         if (_bulkAdd) return;
+        UpdateGroupTotals();   // cabeçalhos do pedido e da parte (folhas, linha, "impressa") acompanham cada mudança
         var prontos = ProntosParaFila(_items);
         var orcamento = CostEstimator.EstimateBatch(prontos, _settings.CostTable);
         Lbl_Totals.Text = _items.Count == 0 ? "" :

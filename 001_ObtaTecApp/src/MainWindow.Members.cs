@@ -266,7 +266,7 @@ public partial class MainWindow
                 : lista.Select(s => ReferenceEquals(item, ancora) ? s : CopiaDoTrecho(s)).ToList();
             item.RaiseSettingsChanged();
         }, remontar);
-        if (remontar) MontarDivisaoUI();
+        if (remontar) { MontarDivisaoUI(); MontarCopiasUI(); }   // as cópias divididas acabaram de ser desligadas
         AtualizarResumoDivisao();
     }
 
@@ -387,7 +387,7 @@ public partial class MainWindow
             var indice = i;
             var linha = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
             var remover = new Button { Content = "Remover", Padding = new Thickness(8, 1, 8, 1), Margin = new Thickness(6, 0, 0, 0) };
-            remover.Click += (_, _) => { var l = CopiasDaAncora(); l.RemoveAt(indice); AplicarCopias(l); };
+            remover.Click += (_, _) => { var l = CopiasDaAncora(); if (indice < l.Count) l.RemoveAt(indice); AplicarCopias(l); };
             DockPanel.SetDock(remover, Dock.Right);
             var copias = new TextBox { Text = lista[i].Copies.ToString(), Width = 50, Margin = new Thickness(6, 0, 0, 0), VerticalContentAlignment = VerticalAlignment.Center };
             copias.LostFocus += (_, _) =>

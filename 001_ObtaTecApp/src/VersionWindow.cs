@@ -41,6 +41,7 @@ public sealed class VersionWindow : Window
             procurar.IsEnabled = false;
             Lic.MostrarErro(resposta, null);
             var consulta = await UpdateChecker.ConsultarAsync(feedUrl, atual);
+            if (!IsVisible) return;   // fechada durante a consulta: DialogResult não pode mais ser dado
             procurar.IsEnabled = true;
             if (consulta.Status == FeedStatus.TemNova && consulta.Info is not null)
             {
