@@ -1,5 +1,6 @@
 using System.Windows;
 using ObtaTec.Core.Instructions;
+using ObtaTec.Core.Models;
 using ObtaTec.Core.Persistence;
 using ObtaTec.Core.Routing;
 
@@ -51,7 +52,8 @@ public partial class MainWindow
         if (!Liberado(u => u.EditCost, "Opções > Tabela de custos")) return;
         if (new CostTableWindow(_settings.CostTable) { Owner = this }.ShowDialog() != true) return;
         SettingsStore.Save(_settings);
-        foreach (var item in _items) _preparer.Reestimate(item);   // o preparador usa esta mesma tabela
+        foreach (var item in _items.Where(i => i.Status is not (ItemStatus.Printed or ItemStatus.Printing) && !EmImpressao(i)))
+            _preparer.Reestimate(item);   // o preparador usa esta mesma tabela
         UpdateGroupTotals();
         UpdateTotals();
         Lbl_Progress.Text = "Tabela de custos salva.";

@@ -287,7 +287,7 @@ public partial class MainWindow
         Lbl_PreviewSide.Text = "";
         Btn_PrevSide.IsEnabled = Btn_NextSide.IsEnabled = false;
         if (item is null) { Lbl_PreviewInfo.Text = _items.Count == 0 ? "" : "Escolha um arquivo para ver como ele sai."; return; }
-        if (item.PageCount <= 0) { Lbl_PreviewInfo.Text = "Lendo o arquivo..."; return; }
+        if (item.PageCount <= 0) { Lbl_PreviewInfo.Text = item.Status == ItemStatus.Error ? item.Message : "Lendo o arquivo..."; return; }
         if (Box_Preview.Visibility != Visibility.Visible) return;
 
         var cts = _previewCts = new CancellationTokenSource();

@@ -298,6 +298,7 @@ public partial class MainWindow
     /// <summary>Antes de imprimir: sem licença que imprime, a janela que resolve o caso. Nunca libera sem a licença.</summary>
     private bool LicencaPermiteImprimir()
     {
+        _licenca.Avaliar();   // o programa pode ter ficado aberto além do prazo
         if (_licenca.CanPrint) return true;
         if (_licenca.Status is LicenseStatus.NotActivated or LicenseStatus.NeedsActivation)
             MostrarAtivacao(_licenca.Status == LicenseStatus.NeedsActivation ? _licenca.Message : null);

@@ -34,6 +34,7 @@ public partial class MainWindow : Window
 
         var janela = new AccountWindow(_licenca) { Owner = this };
         janela.ShowDialog();
+        AtualizarFaixaLicenca();
 
         // Se o vínculo caiu de verdade (ou a máquina acabou de ser desvinculada),
         // volta para a tela de entrar.
@@ -135,7 +136,10 @@ public partial class MainWindow : Window
     }
 
     private void AbrirAssinar()
-        => new SubscribeWindow(_licenca) { Owner = this }.ShowDialog();
+    {
+        new SubscribeWindow(_licenca) { Owner = this }.ShowDialog();
+        AtualizarFaixaLicenca();
+    }
 
     private async Task VerificarPelaFaixaAsync()
     {
@@ -163,6 +167,7 @@ public partial class MainWindow : Window
         finally
         {
             Faixa_Botoes.IsEnabled = true;
+            AtualizarFaixaLicenca();
         }
     }
 

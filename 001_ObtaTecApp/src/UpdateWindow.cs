@@ -51,6 +51,7 @@ public sealed class UpdateWindow : Window
             try
             {
                 var setup = await UpdateChecker.DownloadAsync(info, new Progress<double>(p => barra.Value = p), _baixando.Token);
+                _baixando.Token.ThrowIfCancellationRequested();
                 UpdateChecker.RunInstaller(setup);
                 Atualizando = true;
                 Close();

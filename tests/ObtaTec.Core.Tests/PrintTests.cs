@@ -175,6 +175,23 @@ public sealed class PrintTests : IDisposable
     }
 
     [Fact]
+    public void Run_ReciboPorPedido_ArquivosSoltosDePedidosDiferentesNaoSeJuntam()
+    {
+        var soltos = new OrderGroup("Arquivos soltos", "", null);   // o grupo de "Adicionar arquivos": sem pasta
+        var itens = new[]
+        {
+            Item("mono-a4.pdf", new PrintProfile { PrinterName = "A" }, soltos, "12345"),
+            Item("carta-paisagem.pdf", new PrintProfile { PrinterName = "A" }, soltos, "67890"),
+        };
+        var engine = new PrintEngine(new PdfiumRenderer(), new CoverPageBuilder()) { Recibo = OrderReceiptMode.PorPedido };
+
+        Assert.All(engine.Run(itens), r => Assert.True(r.Success, r.Error));
+
+        Assert.Equal(new[] { "ObtaTec - pedido 12345 - 1.png", "ObtaTec - pedido 67890 - 1.png" },
+            Paginas("A").Where(n => n.StartsWith("ObtaTec - ")));
+    }
+
+    [Fact]
     public void Run_CanceladoNoMeio_NaoDeixaMeioDocumentoNoSpooler()
     {
         var item = Item("tres-paginas.pdf", new PrintProfile { PrinterName = "A" });

@@ -74,6 +74,7 @@ public class RoutingTests : IDisposable
         var cor = Lido("cor-a4.pdf");
         var mono = Lido("mono-a4.pdf");
         cor.SetDriverSettings(new byte[] { 1 }, "Padrão", "do driver da Padrão");
+        cor.Settings.PaperSource = "Bandeja 2";
         var router = PrinterRouter.CreateDefault();
         router.Rules[0].PrinterName = "Laser Cor";
         router.Rules[0].Enabled = true;
@@ -82,6 +83,7 @@ public class RoutingTests : IDisposable
 
         Assert.Equal(("Laser Cor", "Páginas coloridas"), (cor.Settings.PrinterName, cor.RoutedBy));
         Assert.Null(cor.DriverSettings);   // os dados eram do driver da outra impressora
+        Assert.Equal("", cor.Settings.PaperSource);   // a bandeja também
         Assert.Equal(("Padrão", null), (mono.Settings.PrinterName, mono.RoutedBy));
     }
 

@@ -239,8 +239,8 @@ public sealed class LicenseManager
         Avaliar();
     }
 
-    /// <summary>As regras: relógio, suspensão, vencimento com carência, limite sem internet, teste.</summary>
-    void Avaliar()
+    /// <summary>As regras: relógio, suspensão, vencimento com carência, limite sem internet, teste — com a data de hoje.</summary>
+    public void Avaliar()
     {
         var p = Payload;
         if (p is null || _guardado is null)

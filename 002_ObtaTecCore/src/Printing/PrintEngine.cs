@@ -45,7 +45,7 @@ public sealed class PrintEngine
     }
 
     private static ReceiptItem Descrever(DocumentResult r) => new(
-        r.Item.FileName, r.Item.OrderNumber, r.Item.Group?.Title, r.Item.Group,
+        r.Item.FileName, r.Item.OrderNumber, r.Item.Group?.Title, string.IsNullOrEmpty(r.Item.Group?.FolderPath) ? null : r.Item.Group,
         r.Item.CustomerName, ImpressoraDoRecibo(r.Item), r.SheetsPrinted, r.Item.Settings.Copies,
         r.Success, r.Error);
 

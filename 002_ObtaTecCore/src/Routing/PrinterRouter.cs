@@ -73,6 +73,7 @@ public sealed class PrinterRouter
             {
                 item.Settings.PrinterName = regra.PrinterName;
                 item.ClearDriverSettings();   // os dados do outro driver não servem mais
+                item.Settings.PaperSource = "";
             }
             item.RoutedBy = regra.Name;
             item.RaiseSettingsChanged();
