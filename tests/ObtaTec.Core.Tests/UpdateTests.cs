@@ -85,5 +85,9 @@ public class UpdateTests
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateChecker.DownloadAsync(errado, null));
         Assert.Contains("não confere", ex.Message);
         Assert.False(File.Exists(baixado)); // o arquivo que não confere é apagado
+
+        var semHash = new UpdateInfo(new Version(1, 3, 0, 0), false, instalador, null, null);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateChecker.DownloadAsync(semHash, null));
+        Assert.False(File.Exists(baixado)); // sem o SHA256 no feed, nada fica para instalar
     }
 }

@@ -13,8 +13,8 @@ public sealed record ReceiptData(string PrinterName, string OrderNumber, string 
     /// <summary>Há algum arquivo desse recibo com falha de impressão?</summary>
     public bool AnyFailed => Files.Any(f => !f.Ok);
 
-    /// <summary>Título para a prévia: o nome do arquivo (recibo único) ou "N arquivo(s)" (recibo agrupado).</summary>
-    public string Headline => Mode == OrderReceiptMode.Unico && Files.Count == 1
+    /// <summary>Título para a prévia: o nome do arquivo (recibo de um só arquivo) ou "N arquivo(s)" (recibo agrupado).</summary>
+    public string Headline => Mode != OrderReceiptMode.PorPedido && Files.Count == 1
         ? Files[0].FileName
         : $"{Files.Count} arquivo(s)";
 }

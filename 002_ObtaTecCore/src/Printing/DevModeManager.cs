@@ -61,8 +61,8 @@ public static class DevModeManager
                 else
                 {
                     // Tamanho sem código: vai em décimos de milímetro.
-                    Gravar(dm, DevMode.PaperWidth, DevMode.DM_PAPERWIDTH, (int)Math.Round(papel.Width * 0.254));
-                    Gravar(dm, DevMode.PaperLength, DevMode.DM_PAPERLENGTH, (int)Math.Round(papel.Height * 0.254));
+                    Gravar(dm, DevMode.PaperWidth, DevMode.DM_PAPERWIDTH, (int)Math.Round(papel.Width * 2.54));
+                    Gravar(dm, DevMode.PaperLength, DevMode.DM_PAPERLENGTH, (int)Math.Round(papel.Height * 2.54));
                 }
             }
             if (PrinterCatalog.FindPaperSource(settings, profile.PaperSource) is { } bandeja)

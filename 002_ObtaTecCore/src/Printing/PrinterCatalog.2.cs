@@ -76,11 +76,11 @@ public static class PrinterCatalog
                 var jobs = ToInt(printer["Jobs"]);
                 var detectado = ToInt(printer["DetectedErrorState"]);
 
-                // DetectedErrorState é a classificação mais legível do spooler; fora dos
-                // valores conhecidos, o WorkOffline decide entre "Pronta" e "Offline".
+                // DetectedErrorState é a classificação mais legível do spooler; sem erro ou fora
+                // dos valores conhecidos, o WorkOffline decide entre "Pronta" e "Offline".
                 var description = detectado switch
                 {
-                    0 or 2 => "Pronta",
+                    0 or 2 => offline ? "Offline" : "Pronta",
                     3 => "Pouco papel",
                     4 => "Sem papel",
                     5 => "Pouco toner",

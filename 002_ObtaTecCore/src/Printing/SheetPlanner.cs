@@ -125,6 +125,7 @@ namespace ObtaTec.Core.Printing
         {
             if (string.IsNullOrWhiteSpace(range)) return "todas as páginas";
             if (!TryReadSkipRange(range, out int inicio, out int fim)) return "páginas " + range.Trim();
+            if (inicio == 0 && fim == 0) return "todas as páginas";
             if (inicio == 1 && fim == 0) return "sem a primeira página";
             if (inicio == 0 && fim == 1) return "sem a última página";
             if (inicio == 1 && fim == 1) return "sem a primeira e a última página";

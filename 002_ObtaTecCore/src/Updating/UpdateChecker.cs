@@ -233,14 +233,12 @@ public static class UpdateChecker
             progress?.Report(100);
         }
 
-        if (!string.IsNullOrWhiteSpace(info.Sha256))
+        // Sem o SHA256 no arquivo de atualização não há o que conferir: o instalador não roda.
+        var conferido = await Task.Run(() => HashOf(destino), ct);
+        if (string.IsNullOrWhiteSpace(info.Sha256) || !string.Equals(conferido, info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
         {
-            var conferido = await Task.Run(() => HashOf(destino), ct);
-            if (!string.Equals(conferido, info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-            {
-                File.Delete(destino);
-                throw new InvalidOperationException("O arquivo baixado não confere com o esperado. A atualização foi cancelada.");
-            }
+            File.Delete(destino);
+            throw new InvalidOperationException("O arquivo baixado não confere com o esperado. A atualização foi cancelada.");
         }
 
         return destino;
