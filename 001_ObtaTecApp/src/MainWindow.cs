@@ -165,7 +165,7 @@ public partial class MainWindow : Window
                     MinHeight = 26,
                     Margin = new Thickness(6, indice == 0 ? 0 : 6, 0, 0),
                     VerticalAlignment = VerticalAlignment.Bottom,
-                    IsEnabled = segmentos.Count < 2
+                    IsEnabled = segmentos.Count > 0
                 };
                 Grid.SetRow(remover, 0);
                 Grid.SetColumn(remover, 5);

@@ -176,9 +176,9 @@ public partial class MainWindow : Window
     // Três entradas: a capa numa impressora (a colorida), o miolo em outra (a do P&B) e as
     // páginas que a pessoa escolher.
 
-    private void CtxOnlyCover_Click(object sender, RoutedEventArgs e) => ImprimirParteAsync(sender, ParteDoArquivo.Capa);
-    private void CtxOnlyBody_Click(object sender, RoutedEventArgs e) => ImprimirParteAsync(sender, ParteDoArquivo.Miolo);
-    private void CtxChosenPages_Click(object sender, RoutedEventArgs e) => ImprimirParteAsync(sender, ParteDoArquivo.Escolhida);
+    private async void CtxOnlyCover_Click(object sender, RoutedEventArgs e) => await ImprimirParteAsync(sender, ParteDoArquivo.Capa);
+    private async void CtxOnlyBody_Click(object sender, RoutedEventArgs e) => await ImprimirParteAsync(sender, ParteDoArquivo.Miolo);
+    private async void CtxChosenPages_Click(object sender, RoutedEventArgs e) => await ImprimirParteAsync(sender, ParteDoArquivo.Escolhida);
 
     // Os arquivos que o menu aberto pegaria: a parte clicada é o ponto de partida, e se ela
     // está entre os selecionados o lote vale para todos os selecionados VISÍVEIS.
