@@ -54,9 +54,9 @@ public partial class MainWindow
     /// <summary>Largura abaixo da qual uma coluna conta como "não mexida".</summary>
     private const double LarguraMinima = 24;
 
-    private sealed partial class ce
+    private sealed partial class CargaDoPainel
     {
-        internal MainWindow abo = null!;
+        internal MainWindow janela = null!;
         internal List<DocumentItem> editaveis = new();
     }
 
@@ -84,7 +84,7 @@ public partial class MainWindow
     /// <summary>Enche o painel com a configuração da seleção. O que difere entre os arquivos fica em branco.</summary>
     private void LoadPanel(List<DocumentItem> itens)
     {
-        var c = new ce { abo = this };
+        var c = new CargaDoPainel { janela = this };
         c.editaveis = itens.Where(c.NaoEmImpressao).ToList();
         var item = Grid_Documents.SelectedItem as DocumentItem is { } atual && itens.Contains(atual) ? atual : itens.FirstOrDefault();
 

@@ -11,16 +11,16 @@ namespace ObtaTec.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class ce
+    private sealed partial class CargaDoPainel
     {
-        internal bool NaoEmImpressao(DocumentItem i) => !abo.EmImpressao(i);
+        internal bool NaoEmImpressao(DocumentItem i) => !janela.EmImpressao(i);
 
         /// <summary>Deixa o combo em branco e marca o campo como misturado quando a seleção tem valores diferentes.</summary>
         internal void MarcarMisturado<T>(string nome, ComboBox cmb, Func<DocumentItem, T> valor)
         {
             if (editaveis.Select(valor).Distinct().Count() <= 1) return;
             cmb.SelectedIndex = -1;
-            abo._misturados.Add(nome);
+            janela._misturados.Add(nome);
         }
     }
 

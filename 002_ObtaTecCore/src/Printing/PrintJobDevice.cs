@@ -92,9 +92,9 @@ public sealed class PrintJobDevice : IDisposable
 
         var dm = (byte[])jobDevMode!.Clone();
         // dmFields (offset 72) zerado e só a orientação (dmOrientation, offset 76) marcada.
-        DevMode.WriteUInt(dm, 72, 0u);
-        DevMode.WriteShort(dm, 76, landscape ? (short)2 : (short)1);
-        DevMode.SetField(dm, 1u);
+        DevMode.WriteUInt(dm, DevMode.Fields, 0u);
+        DevMode.WriteShort(dm, DevMode.Orientation, landscape ? (short)2 : (short)1);
+        DevMode.SetField(dm, DevMode.DM_ORIENTATION);
 
         IntPtr pInitData = IntPtr.Zero;
         try
