@@ -87,7 +87,7 @@ public static class PreflightChecker
         }
 
         // 5. Intervalo de páginas e caderno grampeado: padding ao fim para múltiplo de 4.
-        bool rangeOk = SheetPlanner.TryParsePageRange(profile.PageRange, item.PageCount, out var rangeHint);
+        bool rangeOk = SheetPlanner.TryParsePageRange(profile.PageRange, item.PageCount, out var rangePages);
         if (!rangeOk)
         {
             // Nenhuma página existe no intervalo pedido.
@@ -101,7 +101,7 @@ public static class PreflightChecker
         if (rangeOk && options.WarnBookletPadding && profile.Imposition == ImpositionMode.SaddleStitchBooklet)
         {
             // Conta as páginas que realmente vão para o caderno.
-            int selectedPages = rangeHint.Count;
+            int selectedPages = rangePages.Count;
             int pad = (4 - selectedPages % 4) % 4;
             if (pad > 0)
             {

@@ -179,18 +179,18 @@ public sealed class PrintEngine
         // The orientation of the first content sheet goes in the job's `DEVMODE`; switching
         // it mid-job is left for the sheets that differ. Without content sheets, landscape
         // is used only when portrait is explicitly not forced.
-        bool paisagem = firstContent is not null
+        bool landscape = firstContent is not null
             ? SheetPlanner.WantsLandscape(firstContent, profile)
             : profile.ForcePortrait == false;
 
         var lineDevMode = driverDaLinha is { Length: > 0 } vivo ? vivo : null;
-        var legadoDaFila = item.DriverSettings is { Length: > 0 }
+        var driverDoItem = item.DriverSettings is { Length: > 0 }
             && string.Equals(item.DriverSettingsPrinter, profile.PrinterName,
                              StringComparison.CurrentCultureIgnoreCase)
                 ? item.DriverSettings : null;
-        var driverSettings = lineDevMode ?? legadoDaFila;
+        var driverSettings = lineDevMode ?? driverDoItem;
         byte[] devMode = DevModeManager.BuildJobDevMode(profile.PrinterName, profile, driverSettings,
-                                                        paisagem);
+                                                        landscape);
         using var job = PrintJobDevice.Create(profile.PrinterName, devMode);
 
         // The name of the job in the spool queue: it is what the printer shows on its panel.
@@ -199,7 +199,6 @@ public sealed class PrintEngine
             ? item.FileName
             : $"[{item.OrderNumber}] {item.FileName}");
 
-        bool landscape = paisagem;
         try
         {
             for (int i = 0; i < sheets.Count; i++)
@@ -232,8 +231,8 @@ public sealed class PrintEngine
 
         // Each copy repeats the whole set of sheets — and in duplex two sides are one sheet
         // of physical paper, so the count is halved.
-        int physicalPages = duplex ? (sheets.Count + 1) / 2 : sheets.Count;
-        return physicalPages * Math.Max(1, profile.Copies);
+        int physicalSheets = duplex ? (sheets.Count + 1) / 2 : sheets.Count;
+        return physicalSheets * Math.Max(1, profile.Copies);
     }
 
     /// <summary>The real duplex, on paper: the printer can and the profile does not refuse it.

@@ -9,7 +9,7 @@ namespace ObtaTec.Core.Printing;
 /// </summary>
 public static class PrinterCatalog
 {
-    private static readonly Dictionary<string, (PrinterStatus Status, DateTime Over)> StatusCache =
+    private static readonly Dictionary<string, (PrinterStatus Status, DateTime ReadAt)> StatusCache =
         new(StringComparer.CurrentCultureIgnoreCase);
     private static readonly object StatusGate = new();
     private static readonly TimeSpan StatusTtl = TimeSpan.FromSeconds(8);
@@ -24,7 +24,7 @@ public static class PrinterCatalog
     {
         lock (StatusGate)
             if (StatusCache.TryGetValue(printerName, out var entry) &&
-                DateTime.UtcNow - entry.Over < StatusTtl) return entry.Status;
+                DateTime.UtcNow - entry.ReadAt < StatusTtl) return entry.Status;
 
         var status = QueryStatus(printerName);
 

@@ -154,12 +154,12 @@ public static class UpdateChecker
 
             // O arquivo publicado pode ser lista direta ou seções com listas; a varredura
             // recursiva recolhe cada objeto de versão dentro de qualquer container.
-            var recolhidos = Achatar(SemMarca(texto))
+            return Achatar(SemMarca(texto))
                 .Where(v => Version.TryParse(v.Versao, out _))
                 .GroupBy(v => Normalize(Version.Parse(v.Versao)))
                 .Select(g => g.First()) // a primeira entrada de cada versão
-                .OrderByDescending(g => Normalize(Version.Parse(g.Versao)));
-            return recolhidos.ToList();
+                .OrderByDescending(v => Normalize(Version.Parse(v.Versao)))
+                .ToList();
         }
         catch { return new(); }
     }

@@ -88,11 +88,11 @@ public sealed class UserPermissions
     /// </summary>
     public void Ajustar(PrintProfile perfil)
     {
-        if (!AllowsDuplex(perfil.Duplex) && PrimeiroLado() is { } frente)
-            perfil.Duplex = frente;
+        if (!AllowsDuplex(perfil.Duplex) && PrimeiroLado() is { } lado)
+            perfil.Duplex = lado;
 
-        if (!AllowsDuplex(perfil.BookletDuplex) && PrimeiroLado() is { } fascicula)
-            perfil.BookletDuplex = fascicula;
+        if (!AllowsDuplex(perfil.BookletDuplex) && PrimeiroLado() is { } ladoDoLivreto)
+            perfil.BookletDuplex = ladoDoLivreto;
 
         if (!AllowsColor(perfil.ColorMode) && PrimeiraCor() is { } cor)
             perfil.ColorMode = cor;
