@@ -90,7 +90,7 @@ public partial class MainWindow
 						PrintedAt    = guardado.ImpressoEm
 					};
 					// Driver
-					if (guardado.Driver is { Length: > 0 } bytes && !string.IsNullOrWhiteSpace(guardado.DriverImpressora))
+					if (guardado.Driver is { Length: > 0 } && !string.IsNullOrWhiteSpace(guardado.DriverImpressora))
 						item.SetDriverSettings(guardado.Driver, guardado.DriverImpressora, guardado.DriverResumo ?? "");
 					item.SheetChanges.AddRange(guardado.DaFicha ?? new List<string>());
 					_mexidosNaAnalise.Add(item);

@@ -1,6 +1,5 @@
 using ObtaTec.Core.Instructions;
 using ObtaTec.Core.Routing;
-using Instrucoes = ObtaTec.Core.Instructions;
 using ObtaTec.Core.Models;
 using ObtaTec.Core.Printing;
 using ObtaTec.Core.Persistence;
@@ -11,15 +10,13 @@ using System.Drawing.Printing;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfImage = System.Windows.Controls.Image;
 
 namespace ObtaTec.App;
 
 public partial class MainWindow : Window
 {
     /// <summary>Texto das fichas e fichas-partes, para o nome do arquivo ser buscado no contexto certo.</summary>
-    private static string TextoDasFichas(Instrucoes.OrderSheet? doPedido, Instrucoes.OrderSheet? daParte)
+    private static string TextoDasFichas(OrderSheet? doPedido, OrderSheet? daParte)
     {
         return daParte is not null && !ReferenceEquals(daParte, doPedido)
             ? daParte.RawText + "\n" + doPedido?.RawText
@@ -188,10 +185,10 @@ public partial class MainWindow : Window
                         ? MatchForFile(item, TextoDasFichas(order.Sheet, sheet), order.FolderName)
                         : rotaDoArquivo;
                     ApplyRoute(item, rotaPeloArquivo, group);
-                    var arquivista = sheet ?? order.Sheet;
-                    if (arquivista is not null)
-                        item.ExpectedPages = Instrucoes.FolderScanner.ExpectedPages(arquivista, item.FileName)
-                                             ?? (order.Sheet is null ? null : Instrucoes.FolderScanner.ExpectedPages(order.Sheet, item.FileName));
+                    var fichaDoArquivo = sheet ?? order.Sheet;
+                    if (fichaDoArquivo is not null)
+                        item.ExpectedPages = FolderScanner.ExpectedPages(fichaDoArquivo, item.FileName)
+                                             ?? (order.Sheet is null ? null : FolderScanner.ExpectedPages(order.Sheet, item.FileName));
 
                     if (applySheets)
                         AplicarFichas(item, order.Sheet, sheet, group);
@@ -437,7 +434,7 @@ public partial class MainWindow : Window
                     token.ThrowIfCancellationRequested();
                     var item = items[ii];
                     var numero = ii + 1;
-                    if (_fora.ContainsKey(item)) continue;   // foi tirado da fila enquanto a análise corria
+                    if (_removidosNaAnalise.ContainsKey(item)) continue;   // foi tirado da fila enquanto a análise corria
                     Dispatcher.BeginInvoke(() =>
                     {
                         if (usaBarra && !_busy) Lbl_Progress.Text = $"Analisando {numero} de {items.Count}: {item.FileName}";
@@ -487,7 +484,7 @@ public partial class MainWindow : Window
                 Lbl_Progress.Text = "";
             foreach (var item in items)
             {
-                _fora.TryRemove(item, out _);
+                _removidosNaAnalise.TryRemove(item, out _);
                 _mexidosNaAnalise.Remove(item);
             }
             RefreshPrinterChips();
@@ -502,8 +499,7 @@ public partial class MainWindow : Window
         Lbl_Progress.Text = "Terminando a análise antes de imprimir...";
         while (!_analise.IsCompleted)
         {
-            var alvo = _analise;
-            try { await alvo; } catch { /* a análise se cancelou: quem cancelou já disse o porquê */ }
+            try { await _analise; } catch { /* a análise se cancelou: quem cancelou já disse o porquê */ }
         }
     }
 
@@ -541,7 +537,7 @@ public partial class MainWindow : Window
                 Lbl_Progress.Text = "Impressão não iniciada: a análise foi cancelada.";
                 return false;
             }
-            var paraAnalisar = (alvo ?? (IEnumerable<DocumentItem>)_items).Where(i => i.Status == ItemStatus.Pending).ToList();
+            var paraAnalisar = (alvo ?? _items).Where(i => i.Status == ItemStatus.Pending).ToList();
             if (paraAnalisar.Count > 0)
             {
                 AnalyzeAsync(paraAnalisar);

@@ -114,10 +114,10 @@ public partial class MainWindow : Window
                 "ObtaTec", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var grupo0 = todosArquivos[0].Group;
-        var titulo = grupo0 is null
+        var pedido = todosArquivos[0].Group;
+        var titulo = pedido is null
             ? $"Imprimir a parte {parte.Number} ({parte.Title})?"
-            : $"Imprimir a parte {parte.Number} ({parte.Title}) do pedido {grupo0.Title}?";
+            : $"Imprimir a parte {parte.Number} ({parte.Title}) do pedido {pedido.Title}?";
         ConfirmarEImprimir(arquivos, todosArquivos.Count - arquivos.Count, false, titulo);
     }
 
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
         foreach (var item in mine)
         {
             if (item.Status is ItemStatus.Pending or ItemStatus.Analyzing)
-                _fora[item] = 0;
+                _removidosNaAnalise[item] = 0;
             _preview.Invalidate(item.FilePath);          // o esboço sai junto
             _items.Remove(item);
         }
@@ -368,9 +368,9 @@ public partial class MainWindow : Window
                 "Atualização", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var porDentro = new UpdateWindow(janela.Novidade, AppVersion) { Owner = this };
-        porDentro.ShowDialog();
-        if (porDentro.Atualizando) Application.Current.Shutdown();
+        var janelaDeAtualizacao = new UpdateWindow(janela.Novidade, AppVersion) { Owner = this };
+        janelaDeAtualizacao.ShowDialog();
+        if (janelaDeAtualizacao.Atualizando) Application.Current.Shutdown();
     }
 
     /// <summary>

@@ -53,19 +53,19 @@ public partial class MainWindow
             {
                 efeito = "ainda analisando";
             }
-            else if (!SheetPlanner.TryParsePageRange(intervalo, doc.PageCount, out var ok))
+            else if (!SheetPlanner.TryParsePageRange(intervalo, doc.PageCount, out var paginas))
             {
                 efeito = $"nada para imprimir (o arquivo tem {doc.PageCount} pág.)";
                 vazio = true;
             }
             else
             {
-                bool corrido = ok.Count == ok[^1] - ok[0] + 1;
+                bool corrido = paginas.Count == paginas[^1] - paginas[0] + 1;
                 efeito = corrido
-                    ? (ok.Count == 1
-                        ? $"página {ok[0] + 1}"
-                        : $"páginas {ok[0] + 1} a {ok[^1] + 1} (de {doc.PageCount})")
-                    : $"{ok.Count} de {doc.PageCount} páginas";
+                    ? (paginas.Count == 1
+                        ? $"página {paginas[0] + 1}"
+                        : $"páginas {paginas[0] + 1} a {paginas[^1] + 1} (de {doc.PageCount})")
+                    : $"{paginas.Count} de {doc.PageCount} páginas";
             }
 
             Lbl_RangeFiles.Inlines.Add(new Run($"{doc.FileName}: ") { Foreground = Paint.Muted });

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        void Qualquer(Action<DocumentItem> mudar, bool mudaImpressora = false,
+        void AplicarNosAlvos(Action<DocumentItem> mudar, bool mudaImpressora = false,
             DocumentItem? mesmaImpressoraQue = null)
             => ApplyFromCell(item, mudar, mudaImpressora, mesmaImpressoraQue);
 
@@ -66,13 +66,13 @@ public partial class MainWindow : Window
                     return;
                 }
 
-                Qualquer(i => i.Settings.PrinterName = nome, mudaImpressora: true);
+                AplicarNosAlvos(i => i.Settings.PrinterName = nome, mudaImpressora: true);
                 break;
             case "papel":
-                Qualquer(i => i.Settings.PaperSize = escolha, mesmaImpressoraQue: item);
+                AplicarNosAlvos(i => i.Settings.PaperSize = escolha, mesmaImpressoraQue: item);
                 break;
             case "bandeja":
-                Qualquer(i => i.Settings.PaperSource = escolha == "Automática" ? "" : escolha, mesmaImpressoraQue: item);
+                AplicarNosAlvos(i => i.Settings.PaperSource = escolha == "Automática" ? "" : escolha, mesmaImpressoraQue: item);
                 break;
             case "lado":
                 var lado = escolha switch
@@ -82,11 +82,11 @@ public partial class MainWindow : Window
                     "Padrão da impressora" => System.Drawing.Printing.Duplex.Default,
                     _ => System.Drawing.Printing.Duplex.Simplex,
                 };
-                Qualquer(i => i.Settings.Duplex = lado);
+                AplicarNosAlvos(i => i.Settings.Duplex = lado);
                 break;
             case "cor":
                 var cor = escolha == "Preto e branco" ? ColorMode.Grayscale : ColorMode.Color;
-                Qualquer(i => i.Settings.ColorMode = cor);
+                AplicarNosAlvos(i => i.Settings.ColorMode = cor);
                 break;
         }
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var foram = 0;
+        var deFora = 0;
         if (mesmaImpressoraQue is not null)
         {
             var maquina = mesmaImpressoraQue.Settings.PrinterName;
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                 alvos.Add(origem);
             }
 
-            foram = antes - alvos.Count;
+            deFora = antes - alvos.Count;
         }
 
         MarcarMexidos(alvos);
@@ -198,7 +198,7 @@ public partial class MainWindow : Window
 
         UpdateTotals();
         Lbl_Progress.Text = alvos.Count > 1
-            ? $"Alterado em {alvos.Count} arquivos." + (foram > 0 ? $"  {foram} ficaram de fora por estarem em outra impressora." : "")
+            ? $"Alterado em {alvos.Count} arquivos." + (deFora > 0 ? $"  {deFora} ficaram de fora por estarem em outra impressora." : "")
             : "";
         RestaurarSelecao(alvos, origem);
     }
@@ -366,33 +366,33 @@ public partial class MainWindow : Window
 
         menu.Items.Add(new Separator());
 
-        var limpo = new MenuItem { Header = "Imprimir só este arquivo" };
-        limpo.Click += CtxPrint_Click;
-        menu.Items.Add(limpo);
+        var imprimirEste = new MenuItem { Header = "Imprimir só este arquivo" };
+        imprimirEste.Click += CtxPrint_Click;
+        menu.Items.Add(imprimirEste);
 
-        var so_capa = new MenuItem
+        var soCapa = new MenuItem
         {
             Header = "Imprimir somente a capa...",
             ToolTip = "Só a primeira página, na máquina que você escolher. Não mexe na configuração do arquivo",
         };
-        so_capa.Click += CtxOnlyCover_Click;
-        menu.Items.Add(so_capa);
+        soCapa.Click += CtxOnlyCover_Click;
+        menu.Items.Add(soCapa);
 
-        var so_miolo = new MenuItem
+        var soMiolo = new MenuItem
         {
             Header = "Imprimir somente o miolo...",
             ToolTip = "Tudo menos a capa, na máquina que você escolher. Não mexe na configuração do arquivo",
         };
-        so_miolo.Click += CtxOnlyBody_Click;
-        menu.Items.Add(so_miolo);
+        soMiolo.Click += CtxOnlyBody_Click;
+        menu.Items.Add(soMiolo);
 
-        var so_paginas = new MenuItem
+        var soPaginas = new MenuItem
         {
             Header = "Imprimir páginas escolhidas...",
             ToolTip = "Da página 3 à 45, por exemplo, na máquina e no driver que você escolher",
         };
-        so_paginas.Click += CtxChosenPages_Click;
-        menu.Items.Add(so_paginas);
+        soPaginas.Click += CtxChosenPages_Click;
+        menu.Items.Add(soPaginas);
 
         menu.Items.Add(new Separator());
 
@@ -621,7 +621,7 @@ public partial class MainWindow : Window
         {
             if (item.Status is ItemStatus.Ready or ItemStatus.Warning)
             {
-                _fora[item] = 0;
+                _removidosNaAnalise[item] = 0;
             }
 
             _preview.Invalidate(item.FilePath);

@@ -14,7 +14,6 @@ using ObtaTec.Core.Persistence;
 using ObtaTec.Core.Printing;
 using ObtaTec.Core.Licensing;
 using ObtaTec.Core.Users;
-using DrawingColor = System.Drawing.Color;
 using LicenseManager = ObtaTec.Core.Licensing.LicenseManager;
 
 namespace ObtaTec.App;
@@ -23,7 +22,7 @@ public partial class MainWindow
 {
 	private readonly LicenseManager _licenca = new();
 
-	// What each one remembers when the weights were turned off (see PesosNasSelecionadas)
+	// What each file had before a part print lent it other settings (see EmprestarConfiguracao)
 	private readonly Dictionary<DocumentItem, ConfiguracaoGuardada> _avulsoDeAntes = new();
 
 	// The people who use the program. With only one, nothing changes.
@@ -57,7 +56,7 @@ public partial class MainWindow
 
 	// ----- Analysis: runs in the background and only applies the result at the end
 	private Task _analise = Task.CompletedTask;
-	private readonly ConcurrentDictionary<DocumentItem, byte> _fora = new(); // Removed while analyzing
+	private readonly ConcurrentDictionary<DocumentItem, byte> _removidosNaAnalise = new(); // Removed while analyzing
 
 	/// <summary>Parts edited during the analysis. At the end, the settings from the email aren't imposed on them again.</summary>
 	private readonly HashSet<DocumentItem> _mexidosNaAnalise = new();

@@ -246,14 +246,14 @@ public partial class MainWindow : Window
         foreach (var item in escolhidos)
             EmprestarConfiguracao(item, dlg, parte);
 
-        var total = alvos.Count - escolhidos.Count + semLeitura.Count + emFila.Count;
+        var deFora = alvos.Count - escolhidos.Count + semLeitura.Count + emFila.Count;
         var parteNome = parte switch
         {
             ParteDoArquivo.Capa => "somente a capa",
             ParteDoArquivo.Miolo => "somente o miolo",
             _ => "as páginas escolhidas",
         };
-        var impresso = ConfirmarEImprimir(escolhidos, total, true,
+        var impresso = ConfirmarEImprimir(escolhidos, deFora, true,
             escolhidos.Count == 1 ? "Imprimir " + parteNome + " deste arquivo?" : $"Imprimir {parteNome} de {escolhidos.Count} arquivos?");
         if (!impresso)
             DesfazerAvulsos();
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
         var pedidos = new Dictionary<OrderGroup, SessionOrder>();
         foreach (var item in VisibleItems())
         {
-            var pedido = item.Group ?? (_loose ??= new OrderGroup("Arquivos soltos", "", (OrderSheet?)null));
+            var pedido = item.Group ?? (_loose ??= new OrderGroup("Arquivos soltos", "", null));
             if (!pedidos.TryGetValue(pedido, out var guardado))
             {
                 guardado = new SessionOrder
